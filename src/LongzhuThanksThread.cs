@@ -109,11 +109,11 @@ namespace BilibiliThanksBLL
                             
                             int len = html.Length;
                             String subHtml = html.Replace("_c_1i90a7a(","");
-                            // If the callback prefix is absent, the length is unchanged and start
-                            // returns at once, skipping the offline message after the loop.
+                            // If the callback prefix is absent, the length is unchanged: the stream
+                            // has ended, so the loop ends into the offline message after it.
                             if (len == subHtml.Length)
                             {
-                                return;
+                                break;
                             }
                             // Drops the last character, the closing parenthesis of the callback
                             // wrapper, so the rest parses as JSON.
@@ -243,7 +243,7 @@ namespace BilibiliThanksBLL
                         }
                     }
                 }
-                // Reached only when the page gave no room id.
+                // Reached when the page gave no room id or the stream has ended.
                 BilibiliThanksBLL.SetCurrentStr("******当前主播不在线或连接失败******");
             }
             catch (Exception eGetLiveState)

@@ -55,10 +55,10 @@ namespace BilibiliThanksBLL
             Assert.True(shown(BilibiliThanksBLL.CurrentStr), BilibiliThanksBLL.CurrentStr);
         }
 
-        static void send(String roomId, String msg)
+        static void post(String path, String body)
         {
             using HttpClient client = new HttpClient();
-            client.PostAsync(server.Urls.First() + "/chatroom/send/" + roomId, new StringContent(msg)).Result.EnsureSuccessStatusCode();
+            client.PostAsync(server.Urls.First() + path, new StringContent(body)).Result.EnsureSuccessStatusCode();
         }
 
         static String gift(String itemType, int number, String username)
@@ -92,9 +92,9 @@ namespace BilibiliThanksBLL
         {
             start("gifts");
             showsSoon(s => s == welcome);
-            send("1", gift("flower", 3, "Alice"));
-            send("1", chat);
-            send("1", gift("xyz", 1, " Bob "));
+            post("/chatroom/send/1", gift("flower", 3, "Alice"));
+            post("/chatroom/send/1", chat);
+            post("/chatroom/send/1", gift("xyz", 1, " Bob "));
             showsSoon(s => s == "感谢 Alice 送的 3 个 鲜花\n感谢 Bob 送的 1 个 xyz");
             longzhu.stop();
             Assert.True(thread.Join(2000));
@@ -107,8 +107,8 @@ namespace BilibiliThanksBLL
             BilibiliThanksBLL.ShowSecond = 1;
             start("queue");
             showsSoon(s => s == welcome);
-            send("2", gift("flower", 1, "Alice"));
-            send("2", gift("kobe", 2, "Bob"));
+            post("/chatroom/send/2", gift("flower", 1, "Alice"));
+            post("/chatroom/send/2", gift("kobe", 2, "Bob"));
             showsSoon(s => s == "感谢 Alice 送的 1 个 鲜花");
             showsSoon(s => s == "感谢 Bob 送的 2 个 科比");
             showsSoon(s => s == welcome);
@@ -120,8 +120,18 @@ namespace BilibiliThanksBLL
             ControlBLL.isOnlyGift = false;
             start("raw");
             showsSoon(s => s == welcome);
-            send("3", chat);
+            post("/chatroom/send/3", chat);
             showsSoon(s => s.StartsWith("Msgs: ") && s.Contains("\"hi\""));
+        }
+
+        [Fact]
+        public void endedStreamShowsOffline()
+        {
+            start("ending");
+            showsSoon(s => s == welcome);
+            post("/chatroom/close/4", "");
+            showsSoon(s => s == offline);
+            Assert.True(thread.Join(2000));
         }
 
         [Fact]
