@@ -240,6 +240,16 @@ namespace BilibiliThanksBLL
                         }
                         catch (Exception eConnectSeverLoop)
                         {
+                            // A failed poll waits like any other before the next, and stop()
+                            // still ends the thread.
+                            for (int i = 0; i < 30 && isRunning; i++)
+                            {
+                                Thread.Sleep(50);
+                            }
+                            if (!isRunning)
+                            {
+                                return;
+                            }
                         }
                     }
                 }

@@ -15,7 +15,8 @@ namespace BilibiliThanksBLL
         const String offline = "******当前主播不在线或连接失败******";
         static readonly WebApplication server = LongzhuServer.Start(new String[]
         {
-            "--urls", "http://127.0.0.1:0", "--Rooms:gifts=1", "--Rooms:queue=2", "--Rooms:raw=3", "--Rooms:ending=4"
+            "--urls", "http://127.0.0.1:0", "--Rooms:gifts=1", "--Rooms:queue=2", "--Rooms:raw=3", "--Rooms:ending=4",
+            "--Rooms:failing=5"
         });
         LongzhuThanksThread longzhu;
         Thread thread;
@@ -148,6 +149,23 @@ namespace BilibiliThanksBLL
             // The site answers 404 for a page under a deeper path.
             start("a/b");
             showsSoon(s => s == "错误301: 线程出错, 请重试");
+
+            // The chat server stops answering mid-stream: the polls keep their pace and stop() ends the thread.
+            start("failing");
+            showsSoon(s => s == welcome);
+            WebProxy proxy = (WebProxy)HttpClient.DefaultProxy;
+            Uri address = proxy.Address;
+            proxy.Address = new Uri("http://127.0.0.1:1");
+            try
+            {
+                Thread.Sleep(2000);
+                longzhu.stop();
+                Assert.True(thread.Join(2000));
+            }
+            finally
+            {
+                proxy.Address = address;
+            }
         }
     }
 }
