@@ -222,34 +222,24 @@ namespace BilibiliThanksBLL
                                 noGiftCount = 0;
                                 BilibiliThanksBLL.SetCurrentStr(s);
                             }
-
-                            // Sleeps 30 × 50 ms, about 1.5 s between polls, checking isRunning
-                            // each slice so stop() takes effect within about 50 ms.
-                            for (int i = 0; i < 30; i++)
-                            {
-                                if (!isRunning)
-                                {
-                                    break;
-                                }
-                                Thread.Sleep(50);
-                            }
-                            if (!isRunning)
-                            {
-                                return;
-                            }
                         }
                         catch (Exception eConnectSeverLoop)
                         {
-                            // A failed poll waits like any other before the next, and stop()
-                            // still ends the thread.
-                            for (int i = 0; i < 30 && isRunning; i++)
-                            {
-                                Thread.Sleep(50);
-                            }
+                        }
+
+                        // Sleeps 30 × 50 ms, about 1.5 s between polls, failed ones too, checking
+                        // isRunning each slice so stop() takes effect within about 50 ms.
+                        for (int i = 0; i < 30; i++)
+                        {
                             if (!isRunning)
                             {
-                                return;
+                                break;
                             }
+                            Thread.Sleep(50);
+                        }
+                        if (!isRunning)
+                        {
+                            return;
                         }
                     }
                 }
