@@ -164,7 +164,7 @@ namespace BilibiliThanksBLL
                                         BilibiliThanksBLL.SetCurrentStr("Msgs: " + html2);
                                     }
                                 }
-                                catch (Exception eSleepDanma)
+                                catch (Exception)
                                 {
 
                                 }
@@ -223,7 +223,7 @@ namespace BilibiliThanksBLL
                                 BilibiliThanksBLL.SetCurrentStr(s);
                             }
                         }
-                        catch (Exception eConnectSeverLoop)
+                        catch (Exception)
                         {
                         }
 
@@ -257,7 +257,7 @@ namespace BilibiliThanksBLL
                 {
                     BilibiliThanksBLL.Log(eGetLiveState.ToString());
                 }
-                catch (Exception eWriteLog)
+                catch (Exception)
                 {
                 }
             }
