@@ -86,8 +86,7 @@ namespace BilibiliThanksBLL
                 int realRoomId = -1;
                 foreach (Match m in ms)
                 {
-                    GroupCollection gc = m.Groups;
-                    realRoomId = int.Parse(gc["room_id"].Value);
+                    realRoomId = int.Parse(m.Groups["room_id"].Value);
                     break;
                 }
 
@@ -107,11 +106,10 @@ namespace BilibiliThanksBLL
                             url = "http://mb.tga.plu.cn/chatroom/msgs/" + realRoomId + "/"+from+"/"+startId+"/_c_1i90a7a";
                             html = Common.Common.HttpGetConnectToServer(url);
                             
-                            int len = html.Length;
                             String subHtml = html.Replace("_c_1i90a7a(","");
                             // If the callback prefix is absent, the length is unchanged: the stream
                             // has ended, so the loop ends into the offline message after it.
-                            if (len == subHtml.Length)
+                            if (html.Length == subHtml.Length)
                             {
                                 break;
                             }
@@ -119,8 +117,7 @@ namespace BilibiliThanksBLL
                             // wrapper, so the rest parses as JSON.
                             subHtml = subHtml.Substring(0, subHtml.Length-1);
 
-                            JObject o = null;
-                            o = (JObject)Newtonsoft.Json.JsonConvert.DeserializeObject(subHtml);
+                            JObject o = (JObject)Newtonsoft.Json.JsonConvert.DeserializeObject(subHtml);
 
                             int count = int.Parse(o["count"].ToString());
                             // Feeding next and from back into the poll URL makes each request ask
@@ -160,8 +157,7 @@ namespace BilibiliThanksBLL
                                     }
                                     else
                                     {
-                                        String html2 = arrayTemp[x].ToString();
-                                        BilibiliThanksBLL.SetCurrentStr("Msgs: " + html2);
+                                        BilibiliThanksBLL.SetCurrentStr("Msgs: " + arrayTemp[x].ToString());
                                     }
                                 }
                                 catch (Exception)
